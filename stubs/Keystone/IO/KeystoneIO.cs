@@ -51,7 +51,7 @@ namespace Linearstar.Keystone.IO
 
 		public string ReadSjis (int length)
 		{
-			return KeystoneReader.ShiftJis.GetString (ReadBytes (length).TakeWhile (i => i != 0).ToArray ());
+			return ShiftJis.GetString (ReadBytes (length).TakeWhile (i => i != 0).ToArray ());
 		}
 
 		public float[] ReadFloats (int count)
