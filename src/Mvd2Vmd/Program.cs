@@ -124,8 +124,6 @@ namespace Mvd2Vmd
 						}
 					else
 					{
-						var name2 = info.NameList.Names [bone.Key];
-
 						if (bone.StageCount > 1)
 						{
 							var index = bone.StageCount - 1;
@@ -133,7 +131,7 @@ namespace Mvd2Vmd
 							result.BoneFrames.Add (new VmdBoneFrame
 							{
 								FrameTime = (uint)(frame.FrameTime * (30/obj.KeyFps)),
-								Name = name2 + "R" + index,
+								Name = name + "R" + index,
 								Quaternion = frame.Quaternion,
 								RotationInterpolation = frame.RotationInterpolation.Select (i => ConvertInterpolation (i)).ToArray (),
 								XInterpolation = frame.XInterpolation.Select (i => ConvertInterpolation (i)).ToArray (),
@@ -144,7 +142,7 @@ namespace Mvd2Vmd
 							result.BoneFrames.Add (new VmdBoneFrame
 							{
 								FrameTime = (uint)(frame.FrameTime * (30/obj.KeyFps)),
-								Name = name2 + "T" + index,
+								Name = name + "T" + index,
 								Position = frame.Position,
 								RotationInterpolation = frame.RotationInterpolation.Select (i => ConvertInterpolation (i)).ToArray (),
 								XInterpolation = frame.XInterpolation.Select (i => ConvertInterpolation (i)).ToArray (),
@@ -156,7 +154,7 @@ namespace Mvd2Vmd
 							result.BoneFrames.Add (new VmdBoneFrame
 							{
 								FrameTime = (uint)(frame.FrameTime * (30/obj.KeyFps)),
-								Name = name2,
+								Name = name,
 								Position = frame.Position,
 								Quaternion = frame.Quaternion,
 								RotationInterpolation = frame.RotationInterpolation.Select (i => ConvertInterpolation (i)).ToArray (),
