@@ -235,20 +235,20 @@ namespace Mvd2Vmd
 
 			foreach (var stage in GetStages(mvd).Where (i => pmdBones.ContainsKey(i.BoneName)))
 			{
-				var bone2 = pmdBones [stage.BoneName];
-				var boneIndex2 = result.Bones.IndexOf (bone2);
+				var bone = pmdBones [stage.BoneName];
+				var boneIndex = result.Bones.IndexOf (bone);
 
-				var newBone2 = new PmdBone
+				var newBone = new PmdBone
 				{
 					Name = stage.BoneName + "R" + stage.StageId,
-					Position = bone2.Position,
-					ConnectedToOrAssociatedBone = bone2,
+					Position = bone.Position,
+					ConnectedToOrAssociatedBone = bone,
 					Kind = PmdBoneKind.RotatingPart
 				};
 
-				InsertPmdBone (result, ref customDisplayList, stage, bone2, (boneIndex2 + stage.StageId), newBone2, -1);
+				InsertPmdBone (result, ref customDisplayList, stage, bone, boneIndex + stage.StageId, newBone, -1);
 
-				newBone2.ParentBone = result.Bones [boneIndex2 + stage.StageId - 1];
+				newBone.ParentBone = result.Bones [boneIndex + stage.StageId - 1];
 			}
 
 			if (customDisplayList != null)
@@ -339,51 +339,51 @@ namespace Mvd2Vmd
 
 			foreach (var stage in GetStages(mvd).Where (i => pmxBones.ContainsKey(i.BoneName)))
 			{
-				var bone2 = pmxBones [stage.BoneName];
-				var boneIndex2 = result.Bones.IndexOf (bone2);
-				var reverseStageId2 = stage.StageCount - stage.StageId;
+				var bone = pmxBones [stage.BoneName];
+				var boneIndex = result.Bones.IndexOf (bone);
+				var reverseStageId = stage.StageCount - stage.StageId;
 
-				var newBone2 = new PmxBone
+				var newBone = new PmxBone
 				{
-					Name = stage.BoneName + "R" + reverseStageId2,
-					EnglishName = bone2.EnglishName + "R" + reverseStageId2,
+					Name = stage.BoneName + "R" + reverseStageId,
+					EnglishName = bone.EnglishName + "R" + reverseStageId,
 
-					ParentBone = bone2.ParentBone,
-					Position = bone2.Position,
-					Priority = bone2.Priority,
+					ParentBone = bone.ParentBone,
+					Position = bone.Position,
+					Priority = bone.Priority,
 
-					AffectedBone = bone2.AffectedBone,
-					AffectionRate = bone2.AffectionRate,
+					AffectedBone = bone.AffectedBone,
+					AffectionRate = bone.AffectionRate,
 
-					Capabilities = bone2.Capabilities,
+					Capabilities = bone.Capabilities,
 
-					FixedAxis = bone2.FixedAxis,
-					LocalVectorX = bone2.LocalVectorX,
-					LocalVectorZ = bone2.LocalVectorZ
+					FixedAxis = bone.FixedAxis,
+					LocalVectorX = bone.LocalVectorX,
+					LocalVectorZ = bone.LocalVectorZ
 				};
 
 				if (stage.StageId < 0)
 				{
-					if (newBone2.Capabilities.HasFlag (PmxBoneCapabilities.IsVisible))
-						newBone2.Capabilities ^= PmxBoneCapabilities.IsVisible;
+					if (newBone.Capabilities.HasFlag (PmxBoneCapabilities.IsVisible))
+						newBone.Capabilities ^= PmxBoneCapabilities.IsVisible;
 
-					if (newBone2.Capabilities.HasFlag (PmxBoneCapabilities.IsControllable))
-						newBone2.Capabilities ^= PmxBoneCapabilities.IsControllable;
+					if (newBone.Capabilities.HasFlag (PmxBoneCapabilities.IsControllable))
+						newBone.Capabilities ^= PmxBoneCapabilities.IsControllable;
 				}
 
-				if (newBone2.Capabilities.HasFlag (PmxBoneCapabilities.IsIK))
-					newBone2.Capabilities ^= PmxBoneCapabilities.IsIK;
+				if (newBone.Capabilities.HasFlag (PmxBoneCapabilities.IsIK))
+					newBone.Capabilities ^= PmxBoneCapabilities.IsIK;
 
-				if (!bone2.Capabilities.HasFlag (PmxBoneCapabilities.IsMoveInherit))
-					bone2.Capabilities ^= PmxBoneCapabilities.IsMoveInherit;
+				if (!bone.Capabilities.HasFlag (PmxBoneCapabilities.IsMoveInherit))
+					bone.Capabilities ^= PmxBoneCapabilities.IsMoveInherit;
 
-				if (!bone2.Capabilities.HasFlag (PmxBoneCapabilities.IsRotateInherit))
-					bone2.Capabilities |= PmxBoneCapabilities.IsRotateInherit;
+				if (!bone.Capabilities.HasFlag (PmxBoneCapabilities.IsRotateInherit))
+					bone.Capabilities |= PmxBoneCapabilities.IsRotateInherit;
 
-				bone2.AffectionRate = 1.0f;
-				bone2.AffectedBone = newBone2;
+				bone.AffectionRate = 1.0f;
+				bone.AffectedBone = newBone;
 
-				InsertPmxBone (result, ref customDisplayList, stage, bone2, boneIndex2, newBone2);
+				InsertPmxBone (result, ref customDisplayList, stage, bone, boneIndex, newBone);
 			}
 
 			result.Header.BoneIndexSize = (result.Bones.Count > 127) ? ((result.Bones.Count > 32767) ? PmxIndexSize.Byte4 : PmxIndexSize.Byte2) : PmxIndexSize.Byte1;
