@@ -261,17 +261,17 @@ namespace Mvd2Vmd
 			return result;
 		}
 
-		static void InsertPmdBone (PmdDocument pmd, ref List<PmdBone> customDisplayList, MvdStageInfo i, PmdBone targetBone, int targetIndex, PmdBone newBone, int offset = 0)
+		static void InsertPmdBone (PmdDocument pmd, ref List<PmdBone> customDisplayList, MvdStageInfo stage, PmdBone targetBone, int targetIndex, PmdBone newBone, int offset = 0)
 		{
 			pmd.Bones.Insert (targetIndex, newBone);
 			
-			if (i.StageId > 0)
+			if (stage.StageId > 0)
 			{
 				foreach (var displayList in pmd.BoneDisplayList)
 				{
 					if (displayList.Bones.Contains (targetBone))
 					{
-						displayList.Bones.Insert (displayList.Bones.IndexOf (targetBone) + i.StageId, newBone);
+						displayList.Bones.Insert (displayList.Bones.IndexOf (targetBone) + stage.StageId, newBone);
 						return;
 					}
 				}
@@ -391,18 +391,18 @@ namespace Mvd2Vmd
 			return result;
 		}
 
-		static void InsertPmxBone (PmxDocument pmx, ref PmxDisplayList customDisplayList, MvdStageInfo i, PmxBone targetBone, int targetIndex, PmxBone newBone)
+		static void InsertPmxBone (PmxDocument pmx, ref PmxDisplayList customDisplayList, MvdStageInfo stage, PmxBone targetBone, int targetIndex, PmxBone newBone)
 		{
 			pmx.Bones.Insert (targetIndex, newBone);
 			
-			if (i.StageId > 0)
+			if (stage.StageId > 0)
 			{
 				foreach (var displayList in pmx.DisplayList.ToArray ())
 				{
-					var item = displayList.Items.FirstOrDefault (ii => ii.Kind == PmxDisplayItemKind.Bone && ((PmxBoneDisplayItem)ii).Bone == targetBone);
+					var item = displayList.Items.FirstOrDefault (i => i.Kind == PmxDisplayItemKind.Bone && ((PmxBoneDisplayItem)i).Bone == targetBone);
 					if (item != null)
 					{
-						var itemIndex = displayList.Items.IndexOf (item) + i.StageId;
+						var itemIndex = displayList.Items.IndexOf (item) + stage.StageId;
 
 						var layer = displayList.Items;
 						
