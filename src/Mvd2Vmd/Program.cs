@@ -386,7 +386,7 @@ namespace Mvd2Vmd
 				InsertPmxBone (result, ref customDisplayList, stage, bone, boneIndex, newBone);
 			}
 
-			result.Header.BoneIndexSize = (result.Bones.Count > 127) ? ((result.Bones.Count > 32767) ? PmxIndexSize.Byte4 : PmxIndexSize.Byte2) : PmxIndexSize.Byte1;
+			result.Header.BoneIndexSize = (result.Bones.Count > sbyte.MaxValue) ? ((result.Bones.Count > short.MaxValue) ? PmxIndexSize.Byte4 : PmxIndexSize.Byte2) : PmxIndexSize.Byte1;
 
 			return result;
 		}
