@@ -28,9 +28,9 @@ namespace Mvd2Vmd
 			public MvdNameList NameList { get; set; }
 			public MvdInfo (MvdObject mvd)
 			{
-				var objectList = mvd.Sections.OfType<MvdNameList> ();
+				var nameLists = mvd.Sections.OfType<MvdNameList> ();
 
-				this.NameList = objectList.Single ();
+				this.NameList = nameLists.Single ();
 			}
 		}
 
